@@ -44,7 +44,7 @@ namespace MeltetiaEditor
             EditorGUI.BeginDisabledGroup(Application.isPlaying & disable);
             EditorGUILayout.PropertyField(ShapeProperty);
             // Box shows Size; every other shape type shows Radius instead.
-            if (ShapeProperty.enumValueIndex == (int)LagCompHitShape.Shape.Box)
+            if (ShapeProperty.enumValueIndex == (int)Meltetia.Pro.HitShapeType.Box)
             {
                 EditorGUILayout.PropertyField(SizeProperty);
             }

@@ -1,4 +1,3 @@
-using System.Numerics;
 using UnityEngine;
 using Meltetia.Pro;
 using Vector3 = UnityEngine.Vector3;
@@ -72,7 +71,7 @@ namespace Meltetia.Unity.Pro
 
             // Tests this one shape only, at the time seen by inputSource. includeInputSource
             // decides whether that player's own shapes can be hit.
-            if (LagCompShape.Raycast(MeltetiaUnityUtils.ToNumerics(origin), MeltetiaUnityUtils.ToNumerics(direction), ref hit, inputSource, maxDistance, includeInputSource))
+            if (LagCompShape.Raycast(MeltetiaUnityUtils.ToNumerics(origin), MeltetiaUnityUtils.ToNumerics(direction), out hit, inputSource, maxDistance, includeInputSource))
             {
                 // The hit can be a HitShape from another container, so the result is built from
                 // the hit shape's own GameObject and not from this component.
@@ -80,7 +79,7 @@ namespace Meltetia.Unity.Pro
 
                 hitData = new LagCompHit()
                 {
-                    Type = NetHitType.HitShape,
+                    Type = NetHitType.Meltetia,
                     GameObject = shape.gameObject,
                     HitShape = shape,
                     Point = MeltetiaUnityUtils.FromNumerics(hit.Point),
@@ -103,13 +102,13 @@ namespace Meltetia.Unity.Pro
 
             // Z is set to 0 on both the origin and the direction, which sends the ray through the
             // XY plane. Any Z passed in is ignored.
-            if (LagCompShape.Raycast(new System.Numerics.Vector3(origin.x, origin.y, 0), new System.Numerics.Vector3(direction.x, direction.y, 0), ref hit, inputSource, maxDistance, includeInputSource))
+            if (LagCompShape.Raycast(new System.Numerics.Vector3(origin.x, origin.y, 0), new System.Numerics.Vector3(direction.x, direction.y, 0), out hit, inputSource, maxDistance, includeInputSource))
             {
                 HitShape shape = hit.HitShape.UserHitShape as HitShape;
 
                 hitData = new LagCompHit2D()
                 {
-                    Type = NetHitType.HitShape,
+                    Type = NetHitType.Meltetia,
                     GameObject = shape.gameObject,
                     HitShape = shape,
                     Point = (Vector2)MeltetiaUnityUtils.FromNumerics(hit.Point),
@@ -165,8 +164,8 @@ namespace Meltetia.Unity.Pro
             // is drawn at the raw Size and Radius.
             Gizmos.matrix = Matrix4x4.TRS(transform.TransformPoint(Center), transform.rotation, Vector3.one);
 
-            // Any value other than Cube is drawn as a sphere.
-            if (Shape == HitShapeType.Cube)
+            // Any value other than Box is drawn as a sphere.
+            if (Shape == HitShapeType.Box)
             {
                 Gizmos.DrawWireCube(Vector3.zero, Size);
             }

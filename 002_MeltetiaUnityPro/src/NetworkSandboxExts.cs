@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Meltetia.Utils;
 using Meltetia.Pro;
 using System.Runtime.CompilerServices;
 

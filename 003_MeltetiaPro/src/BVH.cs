@@ -779,4 +779,19 @@ namespace Meltetia.Pro
             return SA(x);
         }
     }
+
+    /// <summary>
+    /// The tree rotations that BVHNode.Swap can apply; ComputeBestSwap tries the values 1 to 6 in
+    /// this order.
+    /// </summary>
+    internal enum SWAP
+    {
+        NONE,
+        R_LL,
+        R_LR,
+        L_RL,
+        L_RR,
+        LL_RR,
+        LL_RL
+    }
 }

@@ -1,0 +1,8 @@
+namespace Meltetia.Pro
+{
+    public enum HitShapeType
+    {
+        Box,
+        Sphere
+    }
+}
