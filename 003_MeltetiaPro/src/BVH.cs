@@ -88,9 +88,8 @@ namespace Meltetia.Pro
         /// </summary>
         public void CloneAndRefit(BVHSnap previous, BVHSnap current, List<LagCompContainer> objs)
         {
-            // Copies only Capacity entries, so nodes beyond the starting capacity are not copied
-            // from current.
-            Array.Copy(current.Nodes, Nodes, Capacity);
+            // Copies the whole live array; Allocate grows every snapshot alike, so the lengths match.
+            Array.Copy(current.Nodes, Nodes, current.Nodes.Length);
 
             for (int i = 0; i < objs.Count; i++)
             {

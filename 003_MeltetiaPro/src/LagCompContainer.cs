@@ -90,8 +90,9 @@ namespace Meltetia.Pro
                     _Bounds.Encapsulate(CurrentSnapshots[i].Bounds);
             }
 
-            UserHitShapeContainer.BoundsSize =
-                new MeltetiaBounds(UserHitShapeContainer.GlobalPosition, _Bounds.Size * 2).Size;
+            if (recalculateBounds)
+                UserHitShapeContainer.BoundsSize =
+                    new MeltetiaBounds(UserHitShapeContainer.GlobalPosition, _Bounds.Size * 2).Size;
         }
     }
 }
