@@ -96,23 +96,22 @@ namespace UnityEngine
         static bool RayBox(Vector3 origin, Vector3 dir, Vector3 min, Vector3 max, out float distance, out Vector3 normal)
         {
             float near = 0f, far = float.PositiveInfinity;
-            float[] o = { origin.x, origin.y, origin.z }, d = { dir.x, dir.y, dir.z };
-            float[] lo = { min.x, min.y, min.z }, hi = { max.x, max.y, max.z };
-            float[] n = new float[3];
+            System.Numerics.Vector3 o = origin.N, d = dir.N, lo = min.N, hi = max.N, n = default;
             for (int i = 0; i < 3; i++)
             {
                 if (d[i] == 0f)
                 {
-                    if (o[i] < lo[i] || o[i] > hi[i]) { distance = 0; normal = default; return false; }
+                    if (o[i] < lo[i] || o[i] > hi[i])
+                        far = -1f;
                     continue;
                 }
                 float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                 if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > near) { near = t1; Array.Clear(n); n[i] = d[i] > 0 ? -1 : 1; }
+                if (t1 > near) { near = t1; n = default; n[i] = d[i] > 0 ? -1 : 1; }
                 far = Math.Min(far, t2);
             }
             distance = near;
-            normal = new Vector3(n[0], n[1], n[2]);
+            normal = Vector3.From(n);
             return near <= far;
         }
 
@@ -140,13 +139,8 @@ namespace UnityEngine
         public int OverlapCircle(Vector2 point, float radius, Collider2D[] results, int layerMask)
         {
             var found = PhysicsScene.Colliders<BoxCollider2D>(layerMask)
-                .Where(c => SphereTouchesBox2D(point, radius, c.transform)).ToList<Collider2D>();
+                .Where(c => PhysicsScene.SphereTouchesBox(new Vector3(point.x, point.y, c.transform.position.z), radius, c.transform)).ToList<Collider2D>();
             return PhysicsScene.Fill(found, results);
-        }
-
-        static bool SphereTouchesBox2D(Vector2 point, float radius, Transform box)
-        {
-            return PhysicsScene.SphereTouchesBox(new Vector3(point.x, point.y, box.position.z), radius, box);
         }
 
         static List<RaycastHit2D> Hits(Vector2 origin, Vector2 direction, float distance, int layerMask)
