@@ -302,8 +302,8 @@ namespace Meltetia.Pro
                 Deallocate(left.Index, false);
                 Deallocate(right.Index, true);
 
-                if (Nodes[node].Parent != 0 && Nodes[node].Parent != -1)
-                    RemoveUp(Nodes[node].Parent);
+                if (parentRef.Index != 0 && parentRef.Index != -1)
+                    RemoveUp(parentRef.Index);
             }
             else if (right.Freed || left.Freed)
             {
