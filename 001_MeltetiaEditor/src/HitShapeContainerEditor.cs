@@ -22,34 +22,36 @@ namespace MeltetiaEditor
 
             if (GUILayout.Button("Find all HitShapes"))
             {
-                HitShapeContainer hitShapeContainer = (HitShapeContainer) serializedObject.targetObject;
-
-                var hitShapes = hitShapeContainer.GetComponentsInChildren<HitShape>().ToList();
-                hitShapeContainer.HitShapes = hitShapes;
-                // Marks the object changed so the edit done outside serializedObject gets saved.
-                EditorUtility.SetDirty(hitShapeContainer);
+                foreach (HitShapeContainer hitShapeContainer in targets)
+                {
+                    var hitShapes = hitShapeContainer.GetComponentsInChildren<HitShape>().ToList();
+                    hitShapeContainer.HitShapes = hitShapes;
+                    // Marks the object changed so the edit done outside serializedObject gets saved.
+                    EditorUtility.SetDirty(hitShapeContainer);
+                }
             }
 
             if (GUILayout.Button("Calculate Bounds"))
             {
-                HitShapeContainer hitShapeContainer = (HitShapeContainer) serializedObject.targetObject;
-
-                // Starts as a zero-size box at the container's position, so the result always
-                // includes that point even if no shapes are listed.
-                Bounds boundds = new Bounds(hitShapeContainer.transform.position, Vector3.zero);
-
-                // Uses the stored list, so run "Find all HitShapes" first after adding or removing
-                // children.
-                foreach (HitShape hitShape in hitShapeContainer.HitShapes)
+                foreach (HitShapeContainer hitShapeContainer in targets)
                 {
-                    boundds.Encapsulate(hitShape.LagCompShape.GetBounds().ToUnityBounds());
+                    // Starts as a zero-size box at the container's position, so the result always
+                    // includes that point even if no shapes are listed.
+                    Bounds boundds = new Bounds(hitShapeContainer.transform.position, Vector3.zero);
+
+                    // Uses the stored list, so run "Find all HitShapes" first after adding or removing
+                    // children.
+                    foreach (HitShape hitShape in hitShapeContainer.HitShapes)
+                    {
+                        boundds.Encapsulate(hitShape.LagCompShape.GetBounds().ToUnityBounds());
+                    }
+
+                    // Doubles the covering size; e.g. shapes spanning 2 x 1 x 1 give BoundsSize 4 x 2
+                    // x 2.
+                    hitShapeContainer.BoundsSize = new Bounds(hitShapeContainer.transform.position, boundds.size * 2F).size;
+
+                    EditorUtility.SetDirty(hitShapeContainer);
                 }
-
-                // Doubles the covering size; e.g. shapes spanning 2 x 1 x 1 give BoundsSize 4 x 2
-                // x 2.
-                hitShapeContainer.BoundsSize = new Bounds(hitShapeContainer.transform.position, boundds.size * 2F).size;
-
-                EditorUtility.SetDirty(hitShapeContainer);
             }
 
             DrawDefaultInspector();

@@ -29,6 +29,8 @@ namespace MeltetiaEditor
         }
         public override void OnInspectorGUI()
         {
+            serializedObject.Update();
+
             Color c = GUI.color;
             GUI.color = Color.yellow;
             GUI.color = c;
@@ -55,8 +57,6 @@ namespace MeltetiaEditor
             EditorGUILayout.PropertyField(CenterProperty);
             EditorGUI.EndDisabledGroup();
 
-            // No serializedObject.Update precedes this, so values come from the last sync before
-            // drawing.
             serializedObject.ApplyModifiedProperties();
         }
     }

@@ -21,6 +21,8 @@ namespace UnityEditor
     public class Editor : UnityEngine.Object
     {
         public UnityEngine.Object target { get; private set; }
+        /// <summary>The inspected objects; an inspector made here has the one target.</summary>
+        public UnityEngine.Object[] targets => new[] { target };
         public SerializedObject serializedObject { get; private set; }
 
         public virtual void OnInspectorGUI() => DrawDefaultInspector();
