@@ -130,16 +130,18 @@ namespace Meltetia.Unity.Pro
             // shape that was edited by hand keeps its setup.
             if(Size == Vector3.one && Center == Vector3.zero)
             {
-                // The bounds start with zero size at the pivot, so the pivot is always inside them
-                // even when the renderers sit away from it.
-                var bounds = new Bounds(transform.position, Vector3.zero);
+                // The bounds start from the first renderer's, so they cover the renderers alone;
+                // with no renderer they stay a zero-size box at the pivot.
+                Renderer[] renderers = GetComponents<Renderer>();
+                var bounds = renderers.Length > 0 ? renderers[0].bounds : new Bounds(transform.position, Vector3.zero);
 
-                foreach(Renderer renderer in GetComponents<Renderer>())
+                foreach(Renderer renderer in renderers)
                 {
                     bounds.Encapsulate(renderer.bounds);
                 }
 
                 Size = bounds.size;
+                Center = transform.InverseTransformPoint(bounds.center);
 
                 // A zero size means no Renderer was found, so Size falls back to one unit.
                 if(Size == Vector3.zero)

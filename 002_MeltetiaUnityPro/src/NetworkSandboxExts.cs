@@ -48,8 +48,13 @@ namespace Meltetia.Unity.Pro
         {
             System.Numerics.Vector3     outPos      = default;
             System.Numerics.Quaternion  outRot      = default;
+            LagCompensation             lagCompensation;
 
-            (sandbox.Engine.LagCompensation as Meltetia.Pro.LagCompensation).FetchHitShapePosAndRot(hitShape.LagCompShape, inputSource, out outPos, out outRot);
+            // Without the Pro LagCompensation the call logs an error and leaves pos and rot default.
+            if ((lagCompensation = sandbox.Engine.LagCompensation as Meltetia.Pro.LagCompensation) == null)
+                sandbox.LogError($"Enable Lag Compensation in Meltetia Settings to be able to use this method.");
+            else
+                lagCompensation.FetchHitShapePosAndRot(hitShape.LagCompShape, inputSource, out outPos, out outRot);
 
             pos = outPos.FromNumerics();
             rot = outRot.FromNumerics();
