@@ -536,15 +536,15 @@ namespace Meltetia.Unity.Pro
         /// while lag compensation debugging is on. Each call creates a new object, and nothing here
         /// ever destroys it.
         /// </summary>
-        private static void SpawnLagCompHit(MeltetiaEngine sandbox, LagCompHit hitInfo, SimulationInput input, float alpha)
+        private static void SpawnLagCompHit(MeltetiaEngine engine, LagCompHit hitInfo, SimulationInput input, float alpha)
         {
             // Without an input the tick is shown as Tick.InvalidTick.
-            Tick                    rills   = input?.SrvTick ?? Tick.InvalidTick;
-            UnityEngine.Vector3     lol     = hitInfo.Point;
+            Tick                    srvTick = input?.SrvTick ?? Tick.InvalidTick;
+            UnityEngine.Vector3     point   = hitInfo.Point;
             // The cast to UnityEngine.Object makes the null test use Unity's equality, so a
             // destroyed HitShape also counts as missing. The name starts with "NoLagComp-" for
             // Unity collider hits.
-            string                  name    = ((UnityEngine.Object)hitInfo.HitShape == null ? "NoLagComp-" : "LagComp-") + (sandbox.IsServer ? "Server" : "Client ") + $" -- | {rills} | {lol} ";
+            string                  name    = ((UnityEngine.Object)hitInfo.HitShape == null ? "NoLagComp-" : "LagComp-") + (engine.IsServer ? "Server" : "Client ") + $" -- | {srvTick} | {point} ";
 
             if (hitInfo.HitShape != null)
             {
@@ -552,7 +552,7 @@ namespace Meltetia.Unity.Pro
                 string rotString        = "NONE";
 
 
-                name += $"Prec {alpha} | {lol} | Rot " + (trans != null ? rotString : "");
+                name += $"Prec {alpha} | {point} | Rot " + (trans != null ? rotString : "");
             }
 
             GameObject go   = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -563,7 +563,7 @@ namespace Meltetia.Unity.Pro
             // The cube is scaled to 0.1 units per side so it marks the point without hiding the
             // target.
             go.transform.localScale     = Vector3.one * 0.1f;
-            go.transform.position       = lol;
+            go.transform.position       = point;
         }
     }
 }
