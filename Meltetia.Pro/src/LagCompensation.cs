@@ -253,7 +253,7 @@ namespace Meltetia.Pro
                 LagCompContainer container = _cachedHitList[i];
                 // Layer is used as a bit index into layerMask. The default mask ~0 accepts every
                 // layer.
-                int conatinerLayer = (1 << container.UserHitShapeContainer.Layer);
+                int containerLayer = (1 << container.UserHitShapeContainer.Layer);
 
                 // A container is skipped if it is inactive, belongs to the caller (unless
                 // includeInputSource is set), is rejected by the filter, has a layer that is not
@@ -262,7 +262,7 @@ namespace Meltetia.Pro
                 if (container.IsActive)
                     if (includeInputSource || container.Entity.InputSource != inputSource || inputSource == null)
                         if (filter == null || filter(container))
-                            if ((layerMask & conatinerLayer) == conatinerLayer)
+                            if ((layerMask & containerLayer) == containerLayer)
                                 if (container.UserHitShapeContainer.IsEnabled)
                                     if (LagCompensationHelper.Raycast(maxSnapshots, (int)serverDivisor, doRewind, srvTickPureRtt, snapAlpha, container, origin, direction, out hitData, maxDistance, layerMask))
                                     {
@@ -353,12 +353,12 @@ namespace Meltetia.Pro
             for (int i = 0; i < _cachedHitList.Count; i++)
             {
                 LagCompContainer container = _cachedHitList[i];
-                int conatinerLayer = (1 << container.UserHitShapeContainer.Layer);
+                int containerLayer = (1 << container.UserHitShapeContainer.Layer);
 
                 if (container.IsActive)
                     if (includeInputSource || container.Entity.InputSource != inputSource || inputSource == null)
                         if (filter == null || filter(container))
-                            if ((layerMask & conatinerLayer) == conatinerLayer)
+                            if ((layerMask & containerLayer) == containerLayer)
                                 if (container.UserHitShapeContainer.IsEnabled)
                                     LagCompensationHelper.RaycastAll(
                                         maxSnapshots, (int)serverDivisor, doRewind, srvTickPureRtt, snapAlpha, container, origin, direction, hits,
@@ -404,12 +404,12 @@ namespace Meltetia.Pro
             for (int i = 0; i < _cachedHitList.Count; i++)
             {
                 LagCompContainer container = _cachedHitList[i];
-                int conatinerLayer = (1 << container.UserHitShapeContainer.Layer);
+                int containerLayer = (1 << container.UserHitShapeContainer.Layer);
 
                 if (container.IsActive)
                     if (includeInputSource || container.Entity.InputSource != inputSource || inputSource == null)
                         if (filter == null || filter(container))
-                            if ((layerMask & conatinerLayer) == conatinerLayer)
+                            if ((layerMask & containerLayer) == containerLayer)
                                 if (container.UserHitShapeContainer.IsEnabled)
                                     LagCompensationHelper.OverlapSphere(
                                         maxSnapshots, serverDivisor, doRewind, srvTickPureRtt, snapAlpha, container, center, radius, hits, oneHitPerHitShapeContainer, layerMask);

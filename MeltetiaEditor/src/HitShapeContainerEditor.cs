@@ -37,18 +37,18 @@ namespace MeltetiaEditor
                 {
                     // Starts as a zero-size box at the container's position, so the result always
                     // includes that point even if no shapes are listed.
-                    Bounds boundds = new Bounds(hitShapeContainer.transform.position, Vector3.zero);
+                    Bounds bounds = new Bounds(hitShapeContainer.transform.position, Vector3.zero);
 
                     // Uses the stored list, so run "Find all HitShapes" first after adding or removing
                     // children.
                     foreach (HitShape hitShape in hitShapeContainer.HitShapes)
                     {
-                        boundds.Encapsulate(hitShape.LagCompShape.GetBounds().ToUnityBounds());
+                        bounds.Encapsulate(hitShape.LagCompShape.GetBounds().ToUnityBounds());
                     }
 
                     // Doubles the covering size; e.g. shapes spanning 2 x 1 x 1 give BoundsSize 4 x 2
                     // x 2.
-                    hitShapeContainer.BoundsSize = new Bounds(hitShapeContainer.transform.position, boundds.size * 2F).size;
+                    hitShapeContainer.BoundsSize = new Bounds(hitShapeContainer.transform.position, bounds.size * 2F).size;
 
                     EditorUtility.SetDirty(hitShapeContainer);
                 }
