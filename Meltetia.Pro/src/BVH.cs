@@ -94,11 +94,10 @@ namespace Meltetia.Pro
             for (int i = 0; i < objs.Count; i++)
             {
                 int node = objs[i].Node;
-                ref BVHNode refNode = ref previous.Nodes[node];
-                BVHNode currNodeRef = Nodes[node];
-                if (currNodeRef.Collider == refNode.Collider)
+                ref BVHNode previousNode = ref previous.Nodes[node];
+                if (Nodes[node].Collider == previousNode.Collider)
                 {
-                    Nodes[node].Volume.Encapsulate(refNode.NonStretchedVolume);
+                    Nodes[node].Volume.Encapsulate(previousNode.NonStretchedVolume);
                 }
             }
 
@@ -261,9 +260,9 @@ namespace Meltetia.Pro
 
             // The unstretched volume is merged separately so it stays free of the motion
             // stretching that CloneAndRefit adds.
-            MeltetiaBounds v_ = Nodes[node.Left].NonStretchedVolume;
-            v_.Encapsulate(Nodes[node.Right].NonStretchedVolume);
-            Nodes[id].NonStretchedVolume = v_;
+            MeltetiaBounds nonStretched = Nodes[node.Left].NonStretchedVolume;
+            nonStretched.Encapsulate(Nodes[node.Right].NonStretchedVolume);
+            Nodes[id].NonStretchedVolume = nonStretched;
         }
 
         public void Remove(LagCompContainer collider)
@@ -391,16 +390,15 @@ namespace Meltetia.Pro
         {
             // The new collider's leaf is allocated first, then paired with the old node under a
             // new branch that sits where the old node was.
-            int parentNode = Allocate();
+            int newLeaf = Allocate();
 
-            BVHNode newParentNode = new BVHNode(this, Nodes, parentNode, -1, newSplitCollider, depth);
-            Nodes[parentNode] = newParentNode;
+            Nodes[newLeaf] = new BVHNode(this, Nodes, newLeaf, -1, newSplitCollider, depth);
 
-            int newRefitUp = SplitNode(splitNode, splitNodeIsRight, parentNode, depth);
+            int newBranch = SplitNode(splitNode, splitNodeIsRight, newLeaf, depth);
 
-            Nodes[parentNode].SetLeafObject(newSplitCollider);
+            Nodes[newLeaf].SetLeafObject(newSplitCollider);
 
-            RefitUp(newRefitUp);
+            RefitUp(newBranch);
         }
 
         public void AssignLeaf(int parent, bool right, int value)
@@ -417,23 +415,23 @@ namespace Meltetia.Pro
         /// </summary>
         public int SplitNode(int splitNode, bool originalDir, int newSplit, int depth)
         {
-            int prev = Nodes[splitNode].Parent;
+            int oldParent = Nodes[splitNode].Parent;
 
-            int id_p = Allocate();
+            int newParent = Allocate();
 
-            Nodes[id_p] = new BVHNode(this, Nodes, id_p, prev, null, depth);
+            Nodes[newParent] = new BVHNode(this, Nodes, newParent, oldParent, null, depth);
 
-            AssignLeaf(prev, originalDir, id_p);
+            AssignLeaf(oldParent, originalDir, newParent);
 
-            Nodes[splitNode].Parent = id_p;
-            AssignLeaf(id_p, originalDir, splitNode);
+            Nodes[splitNode].Parent = newParent;
+            AssignLeaf(newParent, originalDir, splitNode);
 
-            Nodes[newSplit].Parent = id_p;
-            AssignLeaf(id_p, !originalDir, newSplit);
+            Nodes[newSplit].Parent = newParent;
+            AssignLeaf(newParent, !originalDir, newSplit);
 
-            RefitNode(id_p);
+            RefitNode(newParent);
 
-            return id_p;
+            return newParent;
         }
     }
 

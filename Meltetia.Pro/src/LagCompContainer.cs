@@ -71,7 +71,7 @@ namespace Meltetia.Pro
         {
             // Start of this tick's frame in the ring, e.g. tick 13 with a buffer of 8 and 4 shapes
             // gives 5·4 = 20.
-            int cBufferSize = tick % bufferSize * (UserHitShapeContainer.Shapes.Count);
+            int frameStart = tick % bufferSize * (UserHitShapeContainer.Shapes.Count);
 
             bool recalculateBounds = UserHitShapeContainer.RecalculateBounds;
 
@@ -84,7 +84,7 @@ namespace Meltetia.Pro
                     continue;
 
                 CurrentSnapshots[i] = hitShapes[i].CaptureState();
-                Snapshots[cBufferSize + i] = CurrentSnapshots[i];
+                Snapshots[frameStart + i] = CurrentSnapshots[i];
 
                 if (recalculateBounds)
                     _Bounds.Encapsulate(CurrentSnapshots[i].Bounds);

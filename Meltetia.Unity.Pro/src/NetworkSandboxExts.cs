@@ -74,7 +74,7 @@ namespace Meltetia.Unity.Pro
             RaycastHit                  unityHit            = default;
             NetHit                      meltetiaHit           = default;
             LagCompensation             lagCompensation;
-            bool                        bHitSomething       = false;
+            bool                        bUseUnityHit        = false;
             Predicate<LagCompContainer> internalPredicate   = null;
 
             // The sandbox must use the Pro LagCompensation. Otherwise the call logs an error,
@@ -111,16 +111,16 @@ namespace Meltetia.Unity.Pro
                 // nothing. The bHitHitShape check below keeps it out of the decision.
                 float meltetiaDistance      = meltetiaHit.Distance;
 
-                bHitSomething = true;
+                bUseUnityHit = true;
 
                 // The comparison is strict, so a HitShape and a Unity collider at exactly the same
                 // distance resolve to the Unity collider. The HitShape wins only when it is
                 // strictly closer.
                 if (bHitHitShape && meltetiaDistance < unityDistance)
-                    bHitSomething = false;
+                    bUseUnityHit = false;
             }
 
-            if (bHitSomething)
+            if (bUseUnityHit)
             {
                 // The Unity result leaves HitShape null. That is what SpawnLagCompHit uses to tell
                 // the two kinds of hit apart.
@@ -155,7 +155,7 @@ namespace Meltetia.Unity.Pro
 
             // Debug markers are spawned only for the 3D Raycast. They are created only when
             // something was hit and the config flag is on.
-            if ((bHitSomething || bHitHitShape) && sandbox.Engine.Config.EnableLagCompensationDebug)
+            if ((bUseUnityHit || bHitHitShape) && sandbox.Engine.Config.EnableLagCompensationDebug)
             {
                 ServerConnection inputConnection    = inputSource as ServerConnection;
                 // Only a connection that CanRewind accepts has its input alpha read. A null
@@ -180,7 +180,7 @@ namespace Meltetia.Unity.Pro
 
             // This returns true if either kind of hit occurred, whichever one was placed in
             // hitData.
-            return bHitHitShape | bHitSomething;
+            return bHitHitShape | bUseUnityHit;
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace Meltetia.Unity.Pro
             RaycastHit2D                unityHit            = default;
             NetHit                      meltetiaHit           = default;
             LagCompensation             lagCompensation;
-            bool                        bHitSomething       = false;
+            bool                        bUseUnityHit        = false;
             Predicate<LagCompContainer> internalPredicate   = null;
 
             if ((lagCompensation = sandbox.Engine.LagCompensation as Meltetia.Pro.LagCompensation) == null)
@@ -232,15 +232,15 @@ namespace Meltetia.Unity.Pro
                     float unityDistance       = unityHit.distance;
                     float meltetiaDistance      = meltetiaHit.Distance;
 
-                    bHitSomething = true;
+                    bUseUnityHit = true;
 
                     if (bHitHitShape && meltetiaDistance < unityDistance)
-                        bHitSomething = false;
+                        bUseUnityHit = false;
 
                 }
             }
 
-            if (bHitSomething)
+            if (bUseUnityHit)
             {
                 hitData = new LagCompHit2D()
                 {
@@ -269,7 +269,7 @@ namespace Meltetia.Unity.Pro
             else
                 hitData = default;
 
-            return bHitHitShape | bHitSomething;
+            return bHitHitShape | bUseUnityHit;
         }
 
         /// <summary>
