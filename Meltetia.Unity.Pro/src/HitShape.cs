@@ -111,8 +111,8 @@ namespace Meltetia.Unity.Pro
                     Type = NetHitType.Meltetia,
                     GameObject = shape.gameObject,
                     HitShape = shape,
-                    Point = (Vector2)MeltetiaUnityUtils.FromNumerics(hit.Point),
-                    Normal = (Vector2)MeltetiaUnityUtils.FromNumerics(hit.Normal),
+                    Point = MeltetiaUnityUtils.FromNumerics(hit.Point),
+                    Normal = MeltetiaUnityUtils.FromNumerics(hit.Normal),
                     Distance = hit.Distance
                 };
 

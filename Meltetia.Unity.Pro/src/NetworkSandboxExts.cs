@@ -381,8 +381,8 @@ namespace Meltetia.Unity.Pro
                     Type        = NetHitType.Meltetia,
                     HitShape    = shape,
                     GameObject  = shape.gameObject,
-                    Point       = (Vector2)_cachedMeltetiaHits[i].Point.FromNumerics(),
-                    Normal      = (Vector2)_cachedMeltetiaHits[i].Normal.FromNumerics(),
+                    Point       = _cachedMeltetiaHits[i].Point.FromNumerics(),
+                    Normal      = _cachedMeltetiaHits[i].Normal.FromNumerics(),
                     Distance    = _cachedMeltetiaHits[i].Distance,
                 });
             }
@@ -510,7 +510,7 @@ namespace Meltetia.Unity.Pro
                     Type        = NetHitType.Meltetia,
                     HitShape    = shape,
                     GameObject  = shape.gameObject,
-                    Point       = (Vector2)_cachedMeltetiaHits[i].Point.FromNumerics(),
+                    Point       = _cachedMeltetiaHits[i].Point.FromNumerics(),
                 });
             }
 
@@ -524,7 +524,7 @@ namespace Meltetia.Unity.Pro
                     {
                         Type        = NetHitType.Unity,
                         GameObject  = _cachedUnityHits2D[i].gameObject,
-                        Point       = (Vector2)_cachedUnityHits2D[i].transform.position,
+                        Point       = _cachedUnityHits2D[i].transform.position,
                         Collider    =_cachedUnityHits2D[i]
                     });
                 }
@@ -541,10 +541,9 @@ namespace Meltetia.Unity.Pro
             // Without an input the tick is shown as Tick.InvalidTick.
             Tick                    srvTick = input?.SrvTick ?? Tick.InvalidTick;
             UnityEngine.Vector3     point   = hitInfo.Point;
-            // The cast to UnityEngine.Object makes the null test use Unity's equality, so a
-            // destroyed HitShape also counts as missing. The name starts with "NoLagComp-" for
-            // Unity collider hits.
-            string                  name    = ((UnityEngine.Object)hitInfo.HitShape == null ? "NoLagComp-" : "LagComp-") + (engine.IsServer ? "Server" : "Client ") + $" -- | {srvTick} | {point} ";
+            // The null test uses Unity's equality, so a destroyed HitShape also counts as missing.
+            // The name starts with "NoLagComp-" for Unity collider hits.
+            string                  name    = (hitInfo.HitShape == null ? "NoLagComp-" : "LagComp-") + (engine.IsServer ? "Server" : "Client ") + $" -- | {srvTick} | {point} ";
 
             if (hitInfo.HitShape != null)
             {
