@@ -179,8 +179,7 @@ namespace Meltetia.Pro
                 }
             }
 
-            int id = Free.Dequeue();
-            return id;
+            return Free.Dequeue();
         }
 
         public void Deallocate(int id, bool isRight)
@@ -496,8 +495,8 @@ namespace Meltetia.Pro
             Collider = null;
             // The freed slot keeps a unit box at its old centre so surface-area choices in Add
             // still have a volume to measure.
-            Volume = new MeltetiaBounds(Volume.Center, new Vector3(1, 1, 1));
-            NonStretchedVolume = new MeltetiaBounds(Volume.Center, new Vector3(1, 1, 1));
+            Volume = new MeltetiaBounds(Volume.Center, Vector3.One);
+            NonStretchedVolume = new MeltetiaBounds(Volume.Center, Vector3.One);
             Freed = true;
         }
 

@@ -91,8 +91,7 @@ namespace Meltetia.Pro
             }
 
             if (recalculateBounds)
-                UserHitShapeContainer.BoundsSize =
-                    new MeltetiaBounds(UserHitShapeContainer.GlobalPosition, _Bounds.Size * 2).Size;
+                UserHitShapeContainer.BoundsSize = _Bounds.Size * 2;
         }
     }
 }

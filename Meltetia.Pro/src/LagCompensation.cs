@@ -64,14 +64,13 @@ namespace Meltetia.Pro
             // the client's SrvTick, so both sides have to use the same numbering.
             Tick srvTick = Engine.AuthoritativeTick + 1;
             Tick lastTick = srvTick - serverDivisor;
-            Tick tickToCapture = srvTick;
 
             int maxSnapshots = Engine._config.MaxSnapshots;
 
             UpdateBVH(srvTick);
 
             //Server Snapshots
-            Snaps[(tickToCapture % maxSnapshots)].CloneAndRefit(Snaps[(lastTick % maxSnapshots)], BVH, Colliders);
+            Snaps[(srvTick % maxSnapshots)].CloneAndRefit(Snaps[(lastTick % maxSnapshots)], BVH, Colliders);
         }
 
         public void NetworkRender()

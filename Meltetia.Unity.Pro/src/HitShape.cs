@@ -67,11 +67,9 @@ namespace Meltetia.Unity.Pro
 
         public bool Raycast(Vector3 origin, Vector3 direction, out LagCompHit hitData, NetworkPlayer inputSource, float maxDistance = Mathf.Infinity, bool includeInputSource = false)
         {
-            NetHit hit = default;
-
             // Tests this one shape only, at the time seen by inputSource. includeInputSource
             // decides whether that player's own shapes can be hit.
-            if (LagCompShape.Raycast(MeltetiaUnityUtils.ToNumerics(origin), MeltetiaUnityUtils.ToNumerics(direction), out hit, inputSource, maxDistance, includeInputSource))
+            if (LagCompShape.Raycast(MeltetiaUnityUtils.ToNumerics(origin), MeltetiaUnityUtils.ToNumerics(direction), out NetHit hit, inputSource, maxDistance, includeInputSource))
             {
                 // The hit can be a HitShape from another container, so the result is built from
                 // the hit shape's own GameObject and not from this component.
@@ -98,11 +96,9 @@ namespace Meltetia.Unity.Pro
 
         public bool Raycast2D(Vector3 origin, Vector3 direction, out LagCompHit2D hitData, NetworkPlayer inputSource, float maxDistance = Mathf.Infinity, bool includeInputSource = false)
         {
-            NetHit hit = default;
-
             // Z is set to 0 on both the origin and the direction, which sends the ray through the
             // XY plane. Any Z passed in is ignored.
-            if (LagCompShape.Raycast(new System.Numerics.Vector3(origin.x, origin.y, 0), new System.Numerics.Vector3(direction.x, direction.y, 0), out hit, inputSource, maxDistance, includeInputSource))
+            if (LagCompShape.Raycast(new System.Numerics.Vector3(origin.x, origin.y, 0), new System.Numerics.Vector3(direction.x, direction.y, 0), out NetHit hit, inputSource, maxDistance, includeInputSource))
             {
                 HitShape shape = hit.HitShape.UserHitShape as HitShape;
 

@@ -548,10 +548,8 @@ namespace Meltetia.Unity.Pro
             if (hitInfo.HitShape != null)
             {
                 NetworkTransform trans  = hitInfo.HitShape.GetComponent<NetworkTransform>();
-                string rotString        = "NONE";
 
-
-                name += $"Prec {alpha} | {point} | Rot " + (trans != null ? rotString : "");
+                name += $"Prec {alpha} | {point} | Rot " + (trans != null ? "NONE" : "");
             }
 
             GameObject go   = GameObject.CreatePrimitive(PrimitiveType.Cube);

@@ -24,8 +24,7 @@ namespace MeltetiaEditor
             {
                 foreach (HitShapeContainer hitShapeContainer in targets)
                 {
-                    var hitShapes = hitShapeContainer.GetComponentsInChildren<HitShape>().ToList();
-                    hitShapeContainer.HitShapes = hitShapes;
+                    hitShapeContainer.HitShapes = hitShapeContainer.GetComponentsInChildren<HitShape>().ToList();
                     // Marks the object changed so the edit done outside serializedObject gets saved.
                     EditorUtility.SetDirty(hitShapeContainer);
                 }
@@ -48,7 +47,7 @@ namespace MeltetiaEditor
 
                     // Doubles the covering size; e.g. shapes spanning 2 x 1 x 1 give BoundsSize 4 x 2
                     // x 2.
-                    hitShapeContainer.BoundsSize = new Bounds(hitShapeContainer.transform.position, bounds.size * 2F).size;
+                    hitShapeContainer.BoundsSize = bounds.size * 2F;
 
                     EditorUtility.SetDirty(hitShapeContainer);
                 }
